@@ -26,7 +26,7 @@ namespace Resto.Front.Api.TormeTix
 
         if (d != null)
         {
-          if (d.bonus == 0)
+          if (d.bonus == 0 && d.payment_response == null)
           {
             var items = Helper.GetLines(order);
             PaymentRequest req = new PaymentRequest() { sum = items.Where(x => !x.is_alcohol).Sum(x => x.sum), points = null, items = items, terminal_id = Properties.Settings.Default.terminal_id, tips_link = PluginContext.Operations.TryGetOrderExternalDataByKey(order, "TipsLink") };

@@ -276,7 +276,7 @@ namespace Resto.Front.Api.TormeTix
             var order = PluginContext.Operations.GetOrderById(orderId);
             if (data == null)
             {
-                var client = TormeTix.CheckinOrRegister((PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations, viewManager));
+                var client = TormeTix.CheckinOrRegister((PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations, viewManager), null);
                 if (client == null)
                 {
                     throw new PaymentActionFailedException("Клиент не привязан");
