@@ -60,10 +60,11 @@ namespace Resto.Front.Api.TormeTix.Tests
 
             Host.CurrentUser.Roles.Add("Администратор");
             Settings.Default.place_id = "";
+            Settings.Default.Save();
             Checkin(order, "Настройка", true, Service.Token, Service.CompanyId.ToString(), "70", "Касса 2");
             Assert.Contains("Настройка завершена", View.Shown);
             Settings.Default.Reload();
-            Assert.Equal(("70", "Касса 2"), (Settings.Default.place_id, Settings.Default.terminal_id));
+            Assert.Equal((Service.Token, "7", "70", "Касса 2"), (Settings.Default.api_token, Settings.Default.company_id, Settings.Default.place_id, Settings.Default.terminal_id));
 
             Checkin(order, "Настройка", true, Service.Token, Service.CompanyId.ToString(), "99", "Касса 2");
             Assert.Contains("Место обслуживания не найдено в компании", View.Shown);
