@@ -52,11 +52,11 @@ namespace LorneniaServer
         private int lastCodeId;
 
         public int Port { get; }
-        public string Token { get; set; } = "secret-token";
-        public int CompanyId { get; set; } = 7;
+        public string Token { get; } = "secret-token";
+        public int CompanyId { get; } = 7;
         public List<int> PlaceIds { get; } = new List<int> { 70 };
-        public int DiscountPercent { get; set; } = 5;
-        public int AccrualPercent { get; set; } = 10;
+        public int DiscountPercent { get; } = 5;
+        public int AccrualPercent { get; } = 10;
         public bool NeedsCode { get; set; }
         public List<ServiceClient> Clients { get; } = new List<ServiceClient>();
         public List<ServiceOrder> Orders { get; } = new List<ServiceOrder>();
