@@ -23,6 +23,7 @@ namespace Resto.Front.Api.TormeTix.Tests
             Assert.Equal(40, TormeTix.CheckinOrRegister((order, Host, View), new CardInputDialogResult("1234567812345678")).loyality_card.points);
             View.Answers.Enqueue("Авторизовать");
             Assert.Equal(client.Id, TormeTix.CheckinOrRegister((order, Host, View), new CardInputDialogResult("4276380012345678=2512")).user_id);
+            Assert.DoesNotContain(Host.LogLines, line => line.Contains("4276380012345678=2512"));
 
             Assert.Null(Checkin(order, "Авторизовать", new PhoneInputDialogResult("+70000000000")));
             Assert.Contains("Клиент не найден", View.Shown);

@@ -70,6 +70,12 @@ namespace Resto.Front.Api.TormeTix.Tests
             View.Answers.Enqueue(null);
             Assert.Equal("Операция отменена", Assert.Throws<PaymentActionFailedException>(() =>
                 points.CollectData(order.Id, type.Id, Host.CurrentUser, null, View, null)).Message);
+
+            var attached = NewOrder(new ProductItem("Стейк", 1000));
+            TormeTix.Storage.AddData(new LorneniaData { orderId = attached.Id, client = Checkin(attached, "Авторизовать", new PhoneInputDialogResult("+79161112233")) });
+            View.Answers.Enqueue(new NumberInputDialogResult(100));
+            points.CollectData(attached.Id, type.Id, Host.CurrentUser, null, View, null);
+            Assert.Equal(100, TormeTix.Storage.GetData(attached.Id).bonus);
         }
 
         [Fact]

@@ -166,7 +166,7 @@ namespace Resto.Front.Api.TormeTix
         private bool CardSlided((CardInputDialogResult dialogResult, IOrder order, IOperationService operationService, IViewManager viewManager) ctx)
         {
 
-            PluginContext.Log.Info($"CardInput: {ctx.dialogResult.Track2}");
+            PluginContext.Log.Info("CardInput");
 
             var result = CheckinClient((ctx.order, ctx.operationService, ctx.viewManager), (ctx.dialogResult));
 

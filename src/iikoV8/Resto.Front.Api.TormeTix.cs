@@ -36,7 +36,7 @@ namespace Resto.Front.Api.TormeTix
                 c.Headers.Add("User-Agent", "iiko");
                 c.Encoding = Encoding.UTF8;
                 PluginContext.Log.Info(url);
-                PluginContext.Log.Info(req);
+                PluginContext.Log.Info(System.Text.RegularExpressions.Regex.Replace(req, "(\"pan(_hash)?\": )\".*\"", "$1\"***\""));
                 var s = c.UploadString(url, method, req);
                 PluginContext.Log.Info(s);
                 error = null;
@@ -320,7 +320,7 @@ namespace Resto.Front.Api.TormeTix
                 {
                     throw new PaymentActionFailedException("Операция отменена");
                 }
-                data.bonus = Math.Min(bonus.Value, data.preorder.max_points);
+                data.bonus = Math.Min(bonus.Value, resp_prcheque.max_points);
                 if (data.bonus <= 0)
                 {
                     data.bonus = 0;
