@@ -22,22 +22,22 @@ namespace Resto.Front.Api.TormeTix
 
         PluginContext.Log.Info("CashChequePrinting " + order.Number + "/" + order.Status.ToString());
 
-        LorneniaData d = TormeTix.Storage.GetData(chequeTask.OrderId);
+        LorneniaData data = TormeTix.Storage.GetData(chequeTask.OrderId);
 
-        if (d != null)
+        if (data != null)
         {
-          if (d.bonus == 0 && d.payment_response == null)
+          if (data.bonus == 0 && data.payment_response == null)
           {
             var items = Helper.GetLines(order);
             PaymentRequest req = new PaymentRequest() { sum = items.Where(x => !x.is_alcohol).Sum(x => x.sum), points = null, items = items, terminal_id = Properties.Settings.Default.terminal_id, tips_link = PluginContext.Operations.TryGetOrderExternalDataByKey(order, "TipsLink") };
-            PaymentResponse r = Lornenia.Payment(d.client.user_id, req, out error);
-            d.bonus = 0;
-            d.payment_response = r;
+            PaymentResponse r = Lornenia.Payment(data.client.user_id, req, out error);
+            data.bonus = 0;
+            data.payment_response = r;
           }
 
-          if (order.Status != Front.Api.Data.Orders.OrderStatus.Deleted && d.response == null)
+          if (order.Status != Front.Api.Data.Orders.OrderStatus.Deleted && data.response == null)
           {
-            string object_id = d.payment_response.order_id.ToString();
+            string object_id = data.payment_response.order_id.ToString();
             var req = new ConfirmRequest()
             {
               fn = cResult?.FnSerialNumber ?? "-",
@@ -48,20 +48,20 @@ namespace Resto.Front.Api.TormeTix
               t = order.CloseTime?.ToString("yyyyMMddTHHmmss")
             };
             var r = Lornenia.Confirm(object_id, req, out error);
-            d.response = r;
-            d.processed = r != null;
+            data.response = r;
+            data.processed = r != null;
           }
 
-          if (order.Status == Front.Api.Data.Orders.OrderStatus.Deleted && !d.refunded)
+          if (order.Status == Front.Api.Data.Orders.OrderStatus.Deleted && !data.refunded)
           {
             Lornenia.Cancel(order.Id.ToString(), Helper.GetLines(order), out error);
-            d.refunded = error == null;
+            data.refunded = error == null;
           }
         }
 
         if (!chequeTask.IsRefund && !chequeTask.IsCancellation)
         {
-          var pos = TormeTix.pos_inn.ContainsKey(order.Id) ? TormeTix.pos_inn[order.Id] : device.Name;
+          var pos = TormeTix.order_pos.ContainsKey(order.Id) ? TormeTix.order_pos[order.Id] : device.Name;
 
           var items = Helper.GetLinesFull(order);
 
@@ -70,7 +70,7 @@ namespace Resto.Front.Api.TormeTix
             company_id = Properties.Settings.Default.company_id,
             place_id = Properties.Settings.Default.place_id,
             order_uuid = order.Id,
-            order_id = d?.payment_response?.order_id,
+            order_id = data?.payment_response?.order_id,
             result_sum = items.Sum(x => x.result_sum),
             sum = items.Sum(x => x.price * x.quantity),
             discount = items.Sum(x => x.discount),

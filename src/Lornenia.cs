@@ -30,17 +30,17 @@ namespace Resto.Front.Api.TormeTix
                     Formatting = Formatting.Indented
                 });
                 var url = $"{Properties.Settings.Default.server.TrimEnd('/')}/{path.TrimStart('/')}";
-                var c = new WebClient();
-                c.Headers.Add("Content-Type", "application/json");
-                c.Headers.Add("Authorization", $"Bearer {Properties.Settings.Default.api_token}");
-                c.Headers.Add("User-Agent", "iiko");
-                c.Encoding = Encoding.UTF8;
+                var client = new WebClient();
+                client.Headers.Add("Content-Type", "application/json");
+                client.Headers.Add("Authorization", $"Bearer {Properties.Settings.Default.api_token}");
+                client.Headers.Add("User-Agent", "iiko");
+                client.Encoding = Encoding.UTF8;
                 PluginContext.Log.Info(url);
                 PluginContext.Log.Info(System.Text.RegularExpressions.Regex.Replace(req, "(\"pan(_hash)?\": )\".*\"", "$1\"***\""));
-                var s = c.UploadString(url, method, req);
-                PluginContext.Log.Info(s);
+                var response = client.UploadString(url, method, req);
+                PluginContext.Log.Info(response);
                 error = null;
-                return s;
+                return response;
             }
             catch (WebException ex)
             {
@@ -287,13 +287,13 @@ namespace Resto.Front.Api.TormeTix
                     client = client
                 });
                 data = TormeTix.Storage.GetData(orderId);
-                var resp_prcheque = Helper.Precheque(data, order, out var err);
-                data.preorder = resp_prcheque;
-                if (resp_prcheque.max_points < 0)
+                var resp_precheque = Helper.Precheque(data, order, out var err);
+                data.preorder = resp_precheque;
+                if (resp_precheque.max_points < 0)
                 {
                     throw new PaymentActionFailedException("Невозможно списать бонусы");
                 }
-                var bonus = (viewManager.ShowInputDialog($"Максимальное количество баллов: {resp_prcheque.max_points}\r\nСколько списываем?", InputDialogTypes.NumberAll) as NumberInputDialogResult)?.Number;
+                var bonus = (viewManager.ShowInputDialog($"Максимальное количество баллов: {resp_precheque.max_points}\r\nСколько списываем?", InputDialogTypes.NumberAll) as NumberInputDialogResult)?.Number;
                 if (bonus == null)
                 {
                     throw new PaymentActionFailedException("Операция отменена");
@@ -304,30 +304,30 @@ namespace Resto.Front.Api.TormeTix
                     data.bonus = 0;
                 }
 
-                resp_prcheque = Helper.Precheque(data, order, out err);
-                data.preorder = resp_prcheque;
+                resp_precheque = Helper.Precheque(data, order, out err);
+                data.preorder = resp_precheque;
                 TormeTix.Storage.Save();
             }
             else
             {
-                var resp_prcheque = data.preorder ?? Helper.Precheque(data, order, out var err);
-                if (resp_prcheque.max_points < 0)
+                var resp_precheque = data.preorder ?? Helper.Precheque(data, order, out var err);
+                if (resp_precheque.max_points < 0)
                 {
                     throw new PaymentActionFailedException("Невозможно списать бонусы");
                 }
-                var bonus = (viewManager.ShowInputDialog($"Максимальное количество баллов: {resp_prcheque.max_points}\r\nСколько списываем?", InputDialogTypes.NumberAll) as NumberInputDialogResult)?.Number;
+                var bonus = (viewManager.ShowInputDialog($"Максимальное количество баллов: {resp_precheque.max_points}\r\nСколько списываем?", InputDialogTypes.NumberAll) as NumberInputDialogResult)?.Number;
                 if (bonus == null)
                 {
                     throw new PaymentActionFailedException("Операция отменена");
                 }
-                data.bonus = Math.Min(bonus.Value, resp_prcheque.max_points);
+                data.bonus = Math.Min(bonus.Value, resp_precheque.max_points);
                 if (data.bonus <= 0)
                 {
                     data.bonus = 0;
                 }
 
-                resp_prcheque = Helper.Precheque(data, order, out err);
-                data.preorder = resp_prcheque;
+                resp_precheque = Helper.Precheque(data, order, out err);
+                data.preorder = resp_precheque;
                 TormeTix.Storage.Save();
             }
 

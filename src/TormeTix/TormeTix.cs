@@ -27,7 +27,7 @@ namespace Resto.Front.Api.TormeTix
     public class TormeTix : IFrontPlugin
     {
         internal static readonly string PluginName = "Lornenia";
-        public static Dictionary<Guid, string> pos_inn = new Dictionary<Guid, string>();
+        public static Dictionary<Guid, string> order_pos = new Dictionary<Guid, string>();
 
         private readonly Stack<IDisposable> subscriptions;
         private bool settings_correct;
@@ -140,13 +140,13 @@ namespace Resto.Front.Api.TormeTix
 
         private void NavigatingToPaymentScreen((IOrder order, IPointOfSale pos, IOperationService operationService, IViewManager viewManager, INavigatingToPaymentScreenOperationContext context) ctx)
         {
-            if (pos_inn.ContainsKey(ctx.order.Id))
+            if (order_pos.ContainsKey(ctx.order.Id))
             {
-                pos_inn[ctx.order.Id] = ctx.pos.Name;
+                order_pos[ctx.order.Id] = ctx.pos.Name;
             }
             else
             {
-                pos_inn.Add(ctx.order.Id, ctx.pos.Name);
+                order_pos.Add(ctx.order.Id, ctx.pos.Name);
             }
             PluginContext.Log.Info($"NavigatingToPaymentScreen");
             var item = Storage.GetData(ctx.order.Id);

@@ -81,7 +81,7 @@ namespace Resto.Front.Api.TormeTix
             }
         }
 
-        private void Checkou_Button_Click(object sender, RoutedEventArgs e)
+        private void CheckoutButtonClick(object sender, RoutedEventArgs e)
         {
             Checkout = true;
             Close();
@@ -93,7 +93,7 @@ namespace Resto.Front.Api.TormeTix
             Close();
         }
 
-        private void readBancCard(object sender, RoutedEventArgs e)
+        private void ReadBankCardClick(object sender, RoutedEventArgs e)
         {
             HandleInput(() =>
             {
@@ -121,7 +121,7 @@ namespace Resto.Front.Api.TormeTix
             });
         }
 
-        private void GiftbuttonClick(object sender, RoutedEventArgs e)
+        private void GiftButtonClick(object sender, RoutedEventArgs e)
         {
         }
     }

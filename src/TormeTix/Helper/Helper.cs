@@ -93,34 +93,34 @@ namespace Resto.Front.Api.TormeTix
             }
             PluginContext.Log.Info("Result is: " + result.GetType().Name);
 
-            var cilentRequest = new ClientRequest();
+            var clientRequest = new ClientRequest();
 
             if (result is PhoneInputDialogResult)
             {
-                cilentRequest.phone = (result as PhoneInputDialogResult).PhoneNumber.Replace("+39", "+7");
+                clientRequest.phone = (result as PhoneInputDialogResult).PhoneNumber.Replace("+39", "+7");
             }
             if (result is BarcodeInputDialogResult)
             {
-                cilentRequest.barcode = (result as BarcodeInputDialogResult).Barcode;
+                clientRequest.barcode = (result as BarcodeInputDialogResult).Barcode;
             }
 
             if (result is StringInputDialogResult)
             {
-                cilentRequest.barcode = (result as StringInputDialogResult).Result;
+                clientRequest.barcode = (result as StringInputDialogResult).Result;
             }
 
             if (result is CardInputDialogResult)
             {
-                cilentRequest.pan_hash = (result as CardInputDialogResult).Track2;
+                clientRequest.pan_hash = (result as CardInputDialogResult).Track2;
             }
-            if (cilentRequest.pan_hash != null && cilentRequest.pan_hash.Length == 16 && new Regex("[0-9]{16}").Match(cilentRequest.pan_hash).Success)
+            if (clientRequest.pan_hash != null && clientRequest.pan_hash.Length == 16 && new Regex("[0-9]{16}").Match(clientRequest.pan_hash).Success)
             {
-                cilentRequest.barcode = cilentRequest.pan_hash;
-                cilentRequest.pan_hash = null;
+                clientRequest.barcode = clientRequest.pan_hash;
+                clientRequest.pan_hash = null;
             }
 
 
-            var response = Lornenia.ClientsIdentity(cilentRequest, out string error);
+            var response = Lornenia.ClientsIdentity(clientRequest, out string error);
 
             if (!string.IsNullOrEmpty(error))
             {

@@ -52,7 +52,7 @@ namespace Resto.Front.Api.TormeTix
 
         }
 
-        internal void RemoveAllata()
+        internal void RemoveAllData()
         {
             storage.RemoveAllData();
         }
