@@ -206,7 +206,6 @@ namespace Resto.Front.Api.TormeTix
         public void EmergencyCancelPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId,
             IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
-            ;
         }
 
         public void EmergencyCancelPaymentSilently(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId,
@@ -217,7 +216,6 @@ namespace Resto.Front.Api.TormeTix
         public void OnPaymentAdded(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService,
             IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
-            ;
         }
 
         public void OnPaymentDeleting(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, 
@@ -276,7 +274,7 @@ namespace Resto.Front.Api.TormeTix
             var order = PluginContext.Operations.GetOrderById(orderId);
             if (data == null)
             {
-                var client = TormeTix.CheckinOrRegister((PluginContext.Operations.GetOrderById(orderId), PluginContext.Operations, viewManager), null);
+                var client = TormeTix.CheckinOrRegister((order, PluginContext.Operations, viewManager), null);
                 if (client == null)
                 {
                     throw new PaymentActionFailedException("Клиент не привязан");
@@ -341,13 +339,11 @@ namespace Resto.Front.Api.TormeTix
             IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, 
             IPaymentDataContext context)
         {
-            ;
         }
 
         public void EmergencyCancelPaymentSilently(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, 
             IPointOfSale pointOfSale, IUser cashier, IReceiptPrinter printer, IPaymentDataContext context)
         {
-            ;
         }
 
         public void OnPaymentAdded(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, 
@@ -361,13 +357,12 @@ namespace Resto.Front.Api.TormeTix
             var preorder = data.preorder;
             PluginContext.Log.Info("Set discount: "+preorder.max_discount.ToString());
             Helper.SetType(TormeTix.PaymentType, order.Id, data.bonus, data.bonus, data.bonus, operationService);
-            Helper.SetType(TormeTix.DiscountPaymentType, order.Id, (decimal)(preorder.max_discount / 100), (decimal)(preorder.max_discount / 100), (decimal)(preorder.max_discount / 100), operationService);
+            Helper.SetType(TormeTix.DiscountPaymentType, order.Id, preorder.max_discount / 100, preorder.max_discount / 100, preorder.max_discount / 100, operationService);
         }
 
         public void OnPaymentDeleting(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, 
             IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
         {
-            ;
         }
 
         public bool OnPreliminaryPaymentEditing(IOrder order, IPaymentItem paymentItem, IUser cashier, IOperationService operationService, 
@@ -449,7 +444,6 @@ namespace Resto.Front.Api.TormeTix
         public void PaySilently(decimal sum, IOrder order, IPaymentItem paymentItem, Guid transactionId, IPointOfSale pointOfSale, IUser cashier, 
             IReceiptPrinter printer, IPaymentDataContext context)
         {
-            ;
         }
 
         public void ReturnPayment(decimal sum, Guid? orderId, Guid paymentTypeId, Guid transactionId, IPointOfSale pointOfSale, 

@@ -34,11 +34,9 @@ namespace Resto.Front.Api.TormeTix
 
         public static ListStorage<LorneniaData> Storage { get; set; }
 
-        public static IPaymentType PaymentType => (from p in PluginContext.Operations.GetActivePaymentTypes(PluginName)
-                                                   select p).FirstOrDefault();
+        public static IPaymentType PaymentType => PluginContext.Operations.GetActivePaymentTypes(PluginName).FirstOrDefault();
 
-        public static IPaymentType DiscountPaymentType => (from p in PluginContext.Operations.GetActivePaymentTypes("LorneniaDiscount")
-                                                           select p).FirstOrDefault();
+        public static IPaymentType DiscountPaymentType => PluginContext.Operations.GetActivePaymentTypes("LorneniaDiscount").FirstOrDefault();
 
         public TormeTix()
         {
@@ -54,7 +52,7 @@ namespace Resto.Front.Api.TormeTix
             subscriptions.Push(PluginContext.Operations.RegisterPaymentSystem(lorneniaDiscountPaymentProcessor, false, default(FiscalPaymentTypeGroup)));
             subscriptions.Push(PluginContext.Operations.AddButtonToPluginsMenu("LorneniaLoyalty: Настройка", SettingsButtonClick));
             subscriptions.Push(PluginContext.Operations.RegisterChequeTaskProcessor(new ChequeTaskProcessor()));
-            subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("Lornenia", (ButtonClick), null));
+            subscriptions.Push(PluginContext.Operations.AddButtonToOrderEditScreen("Lornenia", ButtonClick, null));
 
             subscriptions.Push(PluginContext.Notifications.OrderEditCardSlided.Subscribe(CardSlided));
 
@@ -119,7 +117,7 @@ namespace Resto.Front.Api.TormeTix
                         }
                         else
                         {
-                            ctx.viewManager.ShowOkPopup($"Lornenia", "Настройка завершена");
+                            ctx.viewManager.ShowOkPopup("Lornenia", "Настройка завершена");
                             return;
                         }
                     }
@@ -148,7 +146,7 @@ namespace Resto.Front.Api.TormeTix
             {
                 order_pos.Add(ctx.order.Id, ctx.pos.Name);
             }
-            PluginContext.Log.Info($"NavigatingToPaymentScreen");
+            PluginContext.Log.Info("NavigatingToPaymentScreen");
             var item = Storage.GetData(ctx.order.Id);
             if(item == null)
             {
@@ -168,14 +166,12 @@ namespace Resto.Front.Api.TormeTix
 
             PluginContext.Log.Info("CardInput");
 
-            var result = CheckinClient((ctx.order, ctx.operationService, ctx.viewManager), (ctx.dialogResult));
-
-            return result;
+            return CheckinClient((ctx.order, ctx.operationService, ctx.viewManager), ctx.dialogResult);
         }
 
         private void ButtonClick((IOrder currentOrder, IOperationService operationService, IViewManager viewManager) ctx)
         {
-            var result = CheckinClient((ctx.currentOrder, ctx.operationService, ctx.viewManager), null);
+            CheckinClient((ctx.currentOrder, ctx.operationService, ctx.viewManager), null);
         }
 
 
@@ -195,11 +191,7 @@ namespace Resto.Front.Api.TormeTix
                 case 0:
                     {
                         PluginContext.Log.Info("Авторизация клиента");
-                        var response = Helper.FindClient(ctx.viewManager, dialogResult);
-                        if (response == null)
-                            return null;
-                        else
-                            return response;
+                        return Helper.FindClient(ctx.viewManager, dialogResult);
                     }
                 case 1:
                     {
@@ -214,7 +206,7 @@ namespace Resto.Front.Api.TormeTix
                         if (phone == null)
                             return null;
                         string track = null;
-                        var method_result = ctx.viewManager.ShowYesNoCancelPopup($"{PluginName}", "Привязать банковскую карту?");
+                        var method_result = ctx.viewManager.ShowYesNoCancelPopup(PluginName, "Привязать банковскую карту?");
                         if (method_result == null)
                             return null;
                         if (method_result.GetValueOrDefault())
@@ -238,8 +230,7 @@ namespace Resto.Front.Api.TormeTix
                         if (date == null)
                             return null;
                         // Пол 
-                        int? sex = null;
-                        sex = ctx.viewManager.ShowChooserPopup(
+                        int? sex = ctx.viewManager.ShowChooserPopup(
                             "Выберите пол",
                             new List<string>
                             {
@@ -251,14 +242,7 @@ namespace Resto.Front.Api.TormeTix
                         {
                             return null;
                         }
-                        if (sex == -1)
-                        {
-                            sex = null;
-                        }
-                        else
-                        {
-                            sex++;
-                        }
+                        sex++;
                         
 
                         if (String.IsNullOrEmpty(first_name))

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Resto.Front.Api.TormeTix;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.View;
 using Resto.Front.Api.UI;
@@ -15,7 +14,6 @@ namespace Resto.Front.Api.TormeTix
     /// </summary>
     public partial class UserWindow : Window
     {
-        private Guid orderId;
         private IViewManager vm;
         private IOperationService os;
         private IOrder _order;

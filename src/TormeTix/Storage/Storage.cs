@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Resto.Front.Api.TormeTix;
 using Resto.Front.Api.UI;
 using System.IO;
 
